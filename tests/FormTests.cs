@@ -39,5 +39,18 @@ namespace Tests
             var titles = Regex.Matches(File.ReadAllText(Path.Combine(dir, "a_結合.pdf")), "/Title <FEFF00(..)>");
             Assert.Equal("6162636465", string.Concat(titles.Cast<Match>().Select(m => m.Groups[1].Value)));
         }
+
+        [Fact]
+        public void SortByNameComparesDigitRunsByValue()
+        {
+            var dir = Make.Dir();
+            var files = new[] { "b 10.pdf", "B 2.pdf", "a.pdf" }.Select(n => Path.Combine(dir, n)).ToArray();
+            foreach (var p in files) File.WriteAllBytes(p, Make.Pdf(Make.Doc(1, 100)));
+            using (var f = Make.Open(files))
+            {
+                Make.Click(f, "名前順");
+                Assert.Equal(new[] { "a.pdf 1", "B 2.pdf 1", "b 10.pdf 1" }, Make.Rows(f));
+            }
+        }
     }
 }
