@@ -97,7 +97,7 @@ public class MainForm : Form
         list.Columns.Add("回転", 60);
         list.DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         list.DragDrop += (s, e) => AddFiles((string[])e.Data.GetData(DataFormats.FileDrop));
-        list.SelectedIndexChanged += (s, e) => { var it = Sel(); range.Enabled = it != null; range.Text = it == null ? "" : it.Range; };
+        list.SelectedIndexChanged += (s, e) => { var it = Sel(); range.Enabled = it != null; if (it == null || range.Text.Trim() != it.Range) range.Text = it == null ? "" : it.Range; };
         Controls.Add(list);
 
         var hint = new Label { Text = "ここに PDF や写真（JPG・PNG）をドラッグ\nいくつでも入れられます", TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.Gray, BackColor = Color.White, AutoSize = false };
@@ -132,7 +132,8 @@ public class MainForm : Form
         range.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
         var tip = new ToolTip();
         tip.SetToolTip(range, "空なら全部。例: 1-3, 5, 8-（8ページ目から最後まで）");
-        // Every keystroke writes the trimmed text to the selected item and rebuilds the list.
+        // Every keystroke writes the trimmed text to the selected item and rebuilds the list; the
+        // box keeps what was typed, since re-selecting the row writes only a different range back.
         // Ranges are parsed only at save time.
         range.TextChanged += (s, e) => { var it = Sel(); if (it != null) { it.Range = range.Text.Trim(); Refresh(); } };
         Controls.Add(range);
@@ -509,9 +510,9 @@ public class MainForm : Form
         lastOut = path;
         status.Text = text + "　フォルダを開く";
         status.ForeColor = Ink;
-        // Only the six characters after the full-width space are a link. This offset depends on
+        // Only the seven characters after the full-width space are a link. This offset depends on
         // the exact suffix string above.
-        status.LinkArea = new LinkArea(text.Length + 1, 6);
+        status.LinkArea = new LinkArea(text.Length + 1, 7);
     }
 
     [STAThread]

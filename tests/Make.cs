@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using TorreTec;
@@ -121,6 +122,32 @@ namespace Tests
         public static void Click(Form f, string text) { f.Controls.OfType<Button>().First(b => b.Text.StartsWith(text)).PerformClick(); }
 
         public static ListView List(Form f) { return f.Controls.OfType<ListView>().Single(); }
+
+        public static TextBox Range(Form f) { return f.Controls.OfType<TextBox>().Single(); }
+
+        public static void Select(Form f, int row)
+        {
+            List(f).SelectedItems.Clear();
+            List(f).Items[row].Selected = true;
+        }
+
+        // Chooses how to save by its radio button's text.
+        public static void Mode(Form f, string text)
+        {
+            f.Controls.OfType<GroupBox>().Single().Controls.OfType<RadioButton>().Single(r => r.Text == text).Checked = true;
+        }
+
+        // Typed at the caret, one character at a time.
+        public static void Type(TextBox box, string text)
+        {
+            foreach (var c in text) box.SelectedText = c.ToString();
+        }
+
+        // A key pressed in the window, seen by its KeyDown handler.
+        public static void Key(Form f, Keys k)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { new KeyEventArgs(k) });
+        }
 
         // "name pages" for each row
         public static string[] Rows(Form f)
