@@ -106,6 +106,9 @@ public class MainForm : Form
         hint.Click += (s, e) => Pick();
         hint.Cursor = Cursors.Hand;
         hint.Name = "hint";
+        hint.AllowDrop = true;
+        hint.DragEnter += (s, e) => OnDragEnter(e);
+        hint.DragDrop += (s, e) => OnDragDrop(e);
         Controls.Add(hint);
         hint.BringToFront();
 
@@ -221,9 +224,12 @@ public class MainForm : Form
             if (d.ShowDialog(this) == DialogResult.OK) AddFiles(d.FileNames);
     }
 
-    void AddFiles(IEnumerable<string> paths)
+    void AddFiles(IEnumerable<string> paths, List<string> bad = null)
     {
-        var bad = new List<string>();
+        // A dropped folder's files are added by a nested call, which adds its failures to the
+        // caller's list; only the outermost call shows them.
+        var top = bad == null;
+        if (top) bad = new List<string>();
         Cursor = Cursors.WaitCursor;
         foreach (var pth in paths)
         {
@@ -231,7 +237,7 @@ public class MainForm : Form
             {
                 // Only pdf, jpg, jpeg and png files directly in a dropped folder are taken, sorted
                 // by name under the current culture, without recursing into subfolders.
-                AddFiles(Directory.GetFiles(pth).Where(f => Regex.IsMatch(f, @"\.(pdf|jpe?g|png)$", RegexOptions.IgnoreCase)).OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase));
+                AddFiles(Directory.GetFiles(pth).Where(f => Regex.IsMatch(f, @"\.(pdf|jpe?g|png)$", RegexOptions.IgnoreCase)).OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase), bad);
                 continue;
             }
             try
@@ -245,7 +251,7 @@ public class MainForm : Form
         }
         Cursor = Cursors.Default;
         Refresh();
-        Say(bad.Count > 0 ? string.Join("\n", bad) : "", bad.Count > 0);
+        if (top) Say(bad.Count > 0 ? string.Join("\n", bad) : "", bad.Count > 0);
     }
 
     static ImagePage LoadImage(string path)

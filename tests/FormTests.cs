@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -26,16 +27,26 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "bad.pdf"), "not a pdf");
             File.WriteAllBytes(Path.Combine(more, "e.pdf"), Make.Pdf(Make.Doc(1, 300)));
             File.WriteAllText(Path.Combine(more, "note.txt"), "skipped");
+            File.WriteAllText(Path.Combine(more, "f.png"), "not a photo");
             var files = new[] { "a.pdf", "b.pdf", "c.jpg", "bad.pdf", "d.png", "more" }.Select(n => Path.Combine(dir, n)).ToArray();
 
             using (var f = Make.Open(files))
             {
                 Assert.Equal(new[] { "a.pdf 2", "b.pdf 1", "c.jpg 1", "d.png 1", "e.pdf 1" }, Make.Rows(f));
-                Assert.Equal("bad.pdf：PDFファイルではありません", Make.Status(f));
+                Assert.Equal("bad.pdf：PDFファイルではありません\nf.png：読み込めませんでした", Make.Status(f));
                 Make.Click(f, "⬇");
                 Assert.Matches("^保存しました（6ページ・\\d+KB）　フォルダを開く$", Make.Status(f));
                 var link = f.Controls.OfType<LinkLabel>().Single().LinkArea;
                 Assert.Equal("フォルダを開く", Make.Status(f).Substring(link.Start, link.Length));
+            }
+            // files dropped on the empty list's hint are added
+            using (var f = Make.Open())
+            {
+                var hint = f.Controls["hint"];
+                Assert.True(hint.AllowDrop);
+                var e = new DragEventArgs(new DataObject(DataFormats.FileDrop, files.Take(2).ToArray()), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hint, new object[] { e });
+                Assert.Equal(new[] { "a.pdf 2", "b.pdf 1" }, Make.Rows(f));
             }
             var d = new PdfDoc(Path.Combine(dir, "a_結合.pdf"));
             // photos fill their pages at 96 dpi: 40 x 20 pixels give 30 x 15 points
