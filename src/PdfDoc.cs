@@ -17,6 +17,8 @@ namespace TorreTec
 
         static readonly string[] Inherited = { "Resources", "MediaBox", "CropBox", "Rotate" };
         const string Bad = "PDFの中身が読み取れません";
+        // one char a byte, for keywords and numbers
+        static readonly Encoding Latin = Encoding.GetEncoding(28591);
 
         readonly byte[] b;
         // object number -> { type, a, b }: 0 free, 1 at offset a, 2 in object stream a
@@ -26,13 +28,12 @@ namespace TorreTec
         public PdfDoc(string path)
         {
             b = File.ReadAllBytes(path);
-            var enc = Encoding.GetEncoding(28591);
-            if (!enc.GetString(b, 0, Math.Min(b.Length, 1024)).Contains("%PDF-")) throw new PdfException("PDFファイルではありません");
+            if (!Latin.GetString(b, 0, Math.Min(b.Length, 1024)).Contains("%PDF-")) throw new PdfException("PDFファイルではありません");
             try
             {
                 // startxref is near the end; each section's /Prev leads to the older one.
                 int from = Math.Max(0, b.Length - 1024);
-                int sx = enc.GetString(b, from, b.Length - from).LastIndexOf("startxref", StringComparison.Ordinal);
+                int sx = Latin.GetString(b, from, b.Length - from).LastIndexOf("startxref", StringComparison.Ordinal);
                 if (sx < 0) throw new PdfException(Bad);
                 PDict trailer = null;
                 for (int at = int.Parse(new Lex(b, from + sx + 9).Word()); ; )
@@ -255,7 +256,7 @@ namespace TorreTec
                 Ws();
                 int s = P;
                 while (P < b.Length && !Space(b[P]) && !Delim(b[P])) P++;
-                return Encoding.GetEncoding(28591).GetString(b, s, P - s);
+                return Latin.GetString(b, s, P - s);
             }
 
             public PObj Obj()
