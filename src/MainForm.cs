@@ -142,8 +142,8 @@ public class MainForm : Form
         Controls.Add(range);
         var l2 = new Label { Text = "空＝全部　例: 1-3, 5, 8-", AutoSize = true, ForeColor = Color.Gray, Location = new Point(388, 334), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
         Controls.Add(l2);
-        // Bottom anchoring is applied after creation, by finding the buttons at row y=292.
-        foreach (Control c in Controls) if (c is Button && c.Top == 292) c.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+        // Bottom anchoring is applied after creation, by finding the buttons at row y.
+        foreach (Control c in Controls) if (c is Button && c.Top == y) c.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
     }
 
     void BuildOutput()
@@ -264,10 +264,9 @@ public class MainForm : Form
         using (var src = Image.FromStream(ms0))
         {
             var p = new ImagePage { W = src.Width, H = src.Height, Comps = 3, Name = Path.GetFileNameWithoutExtension(path) };
-            // Flag bits 0x20 and 0x100 mark CMYK and YCCK colour. Only a JPEG with neither bit set
-            // has its bytes embedded unchanged. Every other image is redrawn as RGB and
-            // re-encoded.
-            bool jpg = src.RawFormat.Equals(ImageFormat.Jpeg) && (src.Flags & 288) == 0; // CMYK/YCCK はそのまま使えない
+            // Only a JPEG with neither the CMYK nor the YCCK colour flag set has its bytes
+            // embedded unchanged. Every other image is redrawn as RGB and re-encoded.
+            bool jpg = src.RawFormat.Equals(ImageFormat.Jpeg) && (src.Flags & (int)(ImageFlags.ColorSpaceCmyk | ImageFlags.ColorSpaceYcck)) == 0; // CMYK/YCCK はそのまま使えない
             if (jpg)
             {
                 p.Jpeg = bytes;
