@@ -116,8 +116,8 @@ public class MainForm : Form
         var y = 292;
         foreach (var bt in new[] {
             Btn("＋ 追加", Pick, "ファイルを選んで追加（Ctrl+O）"),
-            Btn("↑", () => Move(-1), "選んだファイルを上へ"),
-            Btn("↓", () => Move(1), "選んだファイルを下へ"),
+            Btn("↑", () => MoveItem(-1), "選んだファイルを上へ"),
+            Btn("↓", () => MoveItem(1), "選んだファイルを下へ"),
             Btn("↻ 回転", Rotate, "選んだファイルのページを右に90度"),
             Btn("名前順", SortByName, "ファイル名の順に並べる（1, 2, 10 の数字順）"),
             Btn("× 外す", Remove, "選んだファイルをリストから外す（Delete）")
@@ -138,7 +138,7 @@ public class MainForm : Form
         // Every keystroke writes the trimmed text to the selected item and rebuilds the list; the
         // box keeps what was typed, since re-selecting the row writes only a different range back.
         // Ranges are parsed only at save time.
-        range.TextChanged += (s, e) => { var it = Sel(); if (it != null) { it.Range = range.Text.Trim(); Refresh(); } };
+        range.TextChanged += (s, e) => { var it = Sel(); if (it != null) { it.Range = range.Text.Trim(); RefreshList(); } };
         Controls.Add(range);
         var l2 = new Label { Text = "空＝全部　例: 1-3, 5, 8-", AutoSize = true, ForeColor = Color.Gray, Location = new Point(388, 334), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
         Controls.Add(l2);
@@ -250,7 +250,7 @@ public class MainForm : Form
             catch (Exception x) { bad.Add(Path.GetFileName(pth) + "：" + (x is PdfException ? x.Message : "読み込めませんでした")); }
         }
         Cursor = Cursors.Default;
-        Refresh();
+        RefreshList();
         if (top) Say(bad.Count > 0 ? string.Join("\n", bad) : "", bad.Count > 0);
     }
 
@@ -296,7 +296,7 @@ public class MainForm : Form
         }
     }
 
-    void Refresh()
+    void RefreshList()
     {
         // The list is rebuilt from items on every change, so the selected index is saved first and
         // restored afterwards.
@@ -331,14 +331,14 @@ public class MainForm : Form
     /// </summary>
     void Say(string text, bool err) { status.Text = text; status.LinkArea = new LinkArea(0, 0); status.ForeColor = err ? Color.FromArgb(180, 35, 24) : Ink; }
 
-    void Move(int d)
+    void MoveItem(int d)
     {
         int i = list.SelectedIndices.Count == 0 ? -1 : list.SelectedIndices[0];
         int j = i + d;
         if (i < 0 || j < 0 || j >= items.Count) return;
         var t = items[i]; items[i] = items[j]; items[j] = t;
         // After the swap, the selection follows the moved item to its new index j.
-        list.Items[i].Selected = false; Refresh(); list.Items[j].Selected = true;
+        list.Items[i].Selected = false; RefreshList(); list.Items[j].Selected = true;
     }
 
     void Rotate()
@@ -347,7 +347,7 @@ public class MainForm : Form
         if (it == null) return;
         // Each press adds 90 degrees clockwise, kept within 0 to 270.
         it.Rotate = (it.Rotate + 90) % 360;
-        Refresh();
+        RefreshList();
     }
 
     void Remove()
@@ -355,7 +355,7 @@ public class MainForm : Form
         int i = list.SelectedIndices.Count == 0 ? -1 : list.SelectedIndices[0];
         if (i < 0) return;
         items.RemoveAt(i);
-        Refresh();
+        RefreshList();
         // The selection stays at the same position, or moves to the new last item when the last
         // one was removed.
         if (items.Count > 0) list.Items[Math.Min(i, items.Count - 1)].Selected = true;
@@ -364,7 +364,7 @@ public class MainForm : Form
     void SortByName()
     {
         items.Sort((a, b) => NaturalCompare(Path.GetFileName(a.Path), Path.GetFileName(b.Path)));
-        Refresh();
+        RefreshList();
     }
 
     static int NaturalCompare(string a, string b)
