@@ -30,7 +30,6 @@ namespace TorreTec
                     objs[pageRefs[i].Num] = ImagePageDict(pr, pagesRef, add);
                     continue;
                 }
-                var pg = pr.Doc.Pages[pr.Index];
                 if (!cache.ContainsKey(pr.Doc))
                 {
                     cache[pr.Doc] = new Dictionary<int, PRef>();
